@@ -197,6 +197,7 @@ public class FileDownload
     {
         try
         {
+            _Time_After = DateTime.Now;
             TimeSpan span = _Time_After.Subtract(_time_before);
             if (SpeedEvent != null)
             {
@@ -212,6 +213,7 @@ public class FileDownload
         }
         // Reset on every tick so each reading covers only the bytes since the last one.
         _SizeAcc = 0;
+        _time_before = _Time_After;
     }
 
     /// <summary>
@@ -240,7 +242,7 @@ public class FileDownload
         WebResponse mResponse = null;
         FileStream mFileStream = null;
         Stream mStream = null;
-        System.Windows.Forms.Timer Timer1 = null;
+        System.Windows.Forms.Timer Timer1 = new System.Windows.Forms.Timer();
 
         try
         {
@@ -255,6 +257,8 @@ public class FileDownload
                     // A partial file's length becomes the starting received count. Convert.ToInt32
                     // throws above Int32.MaxValue bytes, which ends in _Error.
                     _TargetSize = Convert.ToInt32(f.Length);
+                    // Ask only for the rest, so the server answers 206 with Content-Range.
+                    ((HttpWebRequest)mRequest).AddRange(_TargetSize);
                 }
             }
             if (_UserName.Length > 0)
@@ -270,6 +274,8 @@ public class FileDownload
                 ReturnValue = true;
             }
             string[] cl_hearder = mResponse.Headers.GetValues("Content-Length");
+            // The whole size counts the partial file's bytes too.
+            _SourceSize = _TargetSize + Convert.ToInt32(cl_hearder[0]);
             mStream = mResponse.GetResponseStream();
             if (!System.IO.File.Exists(_DestFile))
             {
@@ -284,9 +290,16 @@ public class FileDownload
             byte[] mBuffer = new byte[_Buffer + 1];
             Timer1.Tick += Timer1_Tick;
             Timer1.Interval = 1000;
+            // Mono starts a timer only on a thread that already has a message queue.
+            Application.DoEvents();
+            _time_before = DateTime.Now;
             Timer1.Enabled = true;
             while (true)
             {
+                BufferLeft = mStream.Read(mBuffer, 0, _Buffer);
+                mFileStream.Write(mBuffer, 0, (int)BufferLeft);
+                _TargetSize += (int)BufferLeft;
+                _SizeAcc += (int)BufferLeft;
 
                 UpdateStats();
 
@@ -300,12 +313,16 @@ public class FileDownload
                 }
                 else if (_TargetSize >= _SourceSize)
                 {
+                    ReturnValue = true;
                     break;
                 }
                 else if (_RetryCNT > _MaxRetry)
                 {
                     _Abort = true;
                     _Error = true;
+                }
+                else
+                {
                     _RetryCNT += 1;
                 }
 
@@ -316,7 +333,6 @@ public class FileDownload
                     break;
                 }
             }
-            ReturnValue = true;
         }
         catch (Exception ex)
         {
@@ -379,7 +395,7 @@ public class FileDownload
             }
             if (ProgressEvent != null)
             {
-                ProgressEvent(_TargetSize * 100 / _SourceSize);
+                ProgressEvent((int)((long)_TargetSize * 100 / _SourceSize));
             }
         }
         catch (Exception Ex)
