@@ -7,8 +7,8 @@ using System.Windows.Forms;
 
 /// <summary>
 /// Downloads SourceUrl into DestinationFile on a background thread, appending to any bytes already
-/// in the file, and reports size, bytes received, progress and speed through events raised on that
-/// thread.
+/// in the file (written anew when the server ignores the range), and reports size, bytes received,
+/// progress and speed through events raised on that thread.
 /// </summary>
 public class FileDownload
 {
@@ -272,12 +272,14 @@ public class FileDownload
             if (!mResponse.Headers.ToString().Contains("Content-Range") & _TargetSize != 0)
             {
                 ReturnValue = true;
+                // The server ignored the range and sends the whole file, so it is written anew.
+                _TargetSize = 0;
             }
             string[] cl_hearder = mResponse.Headers.GetValues("Content-Length");
             // The whole size counts the partial file's bytes too.
             _SourceSize = _TargetSize + Convert.ToInt32(cl_hearder[0]);
             mStream = mResponse.GetResponseStream();
-            if (!System.IO.File.Exists(_DestFile))
+            if (!System.IO.File.Exists(_DestFile) || _TargetSize == 0)
             {
                 mFileStream = System.IO.File.Create(_DestFile);
             }

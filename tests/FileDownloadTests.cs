@@ -81,6 +81,14 @@ public class FileDownloadTests : IDisposable
         }
         Assert.Equal("bytes=100000-", mRange);
         Assert.Equal(mSource, File.ReadAllBytes(mFile));
+        // A server that ignores Range sends the whole file, which must replace the partial one.
+        using (FileStream f = File.Open(mFile, FileMode.Open))
+            f.SetLength(100000);
+        using (LocalServer server = new LocalServer(c => { c.Response.ContentLength64 = mSource.Length; c.Response.OutputStream.Write(mSource, 0, mSource.Length); }))
+        {
+            Assert.True(Run(new FileDownload(server.Url + "a.flv", mFile)));
+        }
+        Assert.Equal(mSource, File.ReadAllBytes(mFile));
     }
 
     [Fact]
