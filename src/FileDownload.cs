@@ -1,5 +1,4 @@
 using System;
-using System.DirectoryServices;
 using System.IO;
 using System.Net;
 using System.Threading;
