@@ -192,7 +192,7 @@ public class FileDownload
     /// Speed in kilobytes per second is _SizeAcc / 1024 / seconds between _time_before and
     /// _Time_After; 2,097,152 bytes over 2 seconds gives "1024 kb". Any failure reports "0 kb".
     /// </summary>
-    private void Timer1_Tick(System.Object sender, System.EventArgs e)
+    private void SpeedTimer_Tick(System.Object sender, System.EventArgs e)
     {
         try
         {
@@ -241,7 +241,7 @@ public class FileDownload
         WebResponse mResponse = null;
         FileStream mFileStream = null;
         Stream mStream = null;
-        System.Windows.Forms.Timer Timer1 = new System.Windows.Forms.Timer();
+        System.Windows.Forms.Timer SpeedTimer = new System.Windows.Forms.Timer();
 
         try
         {
@@ -274,9 +274,9 @@ public class FileDownload
                 // The server ignored the range and sends the whole file, so it is written anew.
                 _TargetSize = 0;
             }
-            string[] cl_hearder = mResponse.Headers.GetValues("Content-Length");
+            string[] cl_header = mResponse.Headers.GetValues("Content-Length");
             // The whole size counts the partial file's bytes too.
-            _SourceSize = _TargetSize + Convert.ToInt32(cl_hearder[0]);
+            _SourceSize = _TargetSize + Convert.ToInt32(cl_header[0]);
             mStream = mResponse.GetResponseStream();
             if (!System.IO.File.Exists(_DestFile) || _TargetSize == 0)
             {
@@ -289,12 +289,12 @@ public class FileDownload
             }
             long BufferLeft = _Buffer;
             byte[] mBuffer = new byte[_Buffer + 1];
-            Timer1.Tick += Timer1_Tick;
-            Timer1.Interval = 1000;
+            SpeedTimer.Tick += SpeedTimer_Tick;
+            SpeedTimer.Interval = 1000;
             // Mono starts a timer only on a thread that already has a message queue.
             Application.DoEvents();
             _time_before = DateTime.Now;
-            Timer1.Enabled = true;
+            SpeedTimer.Enabled = true;
             while (true)
             {
                 BufferLeft = mStream.Read(mBuffer, 0, _Buffer);
@@ -342,10 +342,10 @@ public class FileDownload
 
         // The file is closed before the response stream and the request is aborted last. Speed is
         // reset before DownloadCompleted, so listeners see the finished state.
-        if (Timer1 != null)
+        if (SpeedTimer != null)
         {
-            Timer1.Enabled = false;
-            Timer1 = null;
+            SpeedTimer.Enabled = false;
+            SpeedTimer = null;
         }
         if (mFileStream != null)
         {
