@@ -268,7 +268,7 @@ public class FileDownload
                 mRequest.Credentials = oCreds;
             }
             mResponse = mRequest.GetResponse();
-            if (!mResponse.Headers.ToString().Contains("Content-Range") & _TargetSize != 0)
+            if (!mResponse.Headers.ToString().Contains("Content-Range") && _TargetSize != 0)
             {
                 ReturnValue = true;
                 // The server ignored the range and sends the whole file, so it is written anew.
@@ -287,8 +287,8 @@ public class FileDownload
                 // Append mode positions writes at the end, so new bytes follow the partial file.
                 mFileStream = System.IO.File.Open(_DestFile, FileMode.Append, FileAccess.Write, FileShare.Write);
             }
-            long BufferLeft = _Buffer;
-            byte[] mBuffer = new byte[_Buffer + 1];
+            int BufferLeft = _Buffer;
+            byte[] mBuffer = new byte[_Buffer];
             SpeedTimer.Tick += SpeedTimer_Tick;
             SpeedTimer.Interval = 1000;
             // Mono starts a timer only on a thread that already has a message queue.
@@ -298,9 +298,9 @@ public class FileDownload
             while (true)
             {
                 BufferLeft = mStream.Read(mBuffer, 0, _Buffer);
-                mFileStream.Write(mBuffer, 0, (int)BufferLeft);
-                _TargetSize += (int)BufferLeft;
-                _SizeAcc += (int)BufferLeft;
+                mFileStream.Write(mBuffer, 0, BufferLeft);
+                _TargetSize += BufferLeft;
+                _SizeAcc += BufferLeft;
 
                 UpdateStats();
 
