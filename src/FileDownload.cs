@@ -203,7 +203,7 @@ public class FileDownload
                 SpeedEvent(Microsoft.VisualBasic.Strings.Format(_SizeAcc / 1024 / span.TotalSeconds, "#######0") + " kb");
             }
         }
-        catch (Exception Ex)
+        catch (Exception)
         {
             if (SpeedEvent != null)
             {
@@ -335,7 +335,7 @@ public class FileDownload
                 }
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             _Error = true;
         }
@@ -399,7 +399,7 @@ public class FileDownload
                 ProgressEvent((int)((long)_TargetSize * 100 / _SourceSize));
             }
         }
-        catch (Exception Ex)
+        catch (Exception)
         {
         }
         Application.DoEvents();

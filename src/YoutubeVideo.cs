@@ -39,7 +39,7 @@ public class YoutubeVideo
 
             return LinkStr;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return LinkStr;
         }
