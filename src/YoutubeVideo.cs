@@ -19,29 +19,26 @@ public class YoutubeVideo
     {
         Stream s = null;
         StreamReader sr = null;
-        FileInfo LinkStr;
-        LinkStr = new FileInfo();
+        FileInfo VideoInfo = new FileInfo();
         try
         {
             WebClient wc = new WebClient();
-            string q = "\"";
             s = wc.OpenRead(Url);
             sr = new StreamReader(s, System.Text.Encoding.UTF8, false);
             string h = sr.ReadToEnd();
 
             string u = Regex.Match(h, "\\b(?<=watch_fullscreen).*\\b(?<=title)").ToString();
-            u.Replace("?video_id=", "");
 
-            LinkStr.Url = "http://www.youtube.com/get_video?" + u.Replace("?video_id=", "video_id=");
+            VideoInfo.Url = "http://www.youtube.com/get_video?" + u.Replace("?video_id=", "video_id=");
             // Lower-casing first means the prefix is removed whatever its original case.
-            LinkStr.Title = Regex.Match(h, "(?<=<(title)>).*(?=<\\/\\1>)").ToString().ToLower().Replace("youtube - ", "");
-            LinkStr.Description = Regex.Match(h, "(?<=span\\sid=" + q + "vidDescRemain" + q + ">).*\\b(?<=/span)\\b").ToString().Replace("</span", "").Replace("<br/>", "\r\n").Replace("<br>", "\r\n");
+            VideoInfo.Title = Regex.Match(h, "(?<=<(title)>).*(?=<\\/\\1>)").ToString().ToLower().Replace("youtube - ", "");
+            VideoInfo.Description = Regex.Match(h, "(?<=span\\sid=\"vidDescRemain\">).*\\b(?<=/span)\\b").ToString().Replace("</span", "").Replace("<br/>", "\r\n").Replace("<br>", "\r\n");
 
-            return LinkStr;
+            return VideoInfo;
         }
         catch (Exception)
         {
-            return LinkStr;
+            return VideoInfo;
         }
         finally
         {
